@@ -99,7 +99,7 @@ namespace GroupDocs.Editor.Bridge
             string? result = NativeBridge.InvokePythonCallback(_callbackId, context);
             if (result == null) return "";
             using var doc = System.Text.Json.JsonDocument.Parse(result);
-            if (doc.RootElement.TryGetProperty("path", out var p))
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object && doc.RootElement.TryGetProperty("path", out var p))
                 return p.GetString() ?? "";
             return result.Trim('"');
         }
