@@ -16,9 +16,8 @@ public static class JsonProtocol
     public static string Serialize(object? value) => value switch
     {
         null => "null",
-        string or bool => JsonSerializer.Serialize(value, value.GetType()),
         Enum e => Convert.ToString(Convert.ChangeType(e, e.GetTypeCode()), CultureInfo.InvariantCulture)!,
-        byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal
+        string or bool or byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal
             => JsonSerializer.Serialize(value, value.GetType()),
         _ => $"{{\"$handle\":{HandleTable.Allocate(value)}}}",
     };
