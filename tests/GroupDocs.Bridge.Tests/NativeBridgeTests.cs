@@ -129,6 +129,15 @@ public class NativeBridgeTests
         Assert.Equal("[\"c\",\"b\",\"a\"]", Enumerate(names));
         Assert.Equal("Compare", requests[0].GetProperty("method").GetString());
         Assert.Equal("System.Collections.Generic.IComparer`1[System.String]", requests[0].GetProperty("interface").GetString());
+
+        // A constructor that expects the interface gets it too, chosen by the arguments or by "$ctor".
+        const string sortedSet = "System.Collections.Generic.SortedSet`1[[System.String]], System.Collections";
+        foreach (var args in new[] { $"[{Ref(comparer)}]", $"{{\"$ctor\":[\"System.Collections.Generic.IComparer`1[System.String]\"],\"$args\":[{Ref(comparer)}]}}" })
+        {
+            int set = New(sortedSet, args);
+            Call(set, "UnionWith", "[[\"b\",\"c\",\"a\"]]");
+            Assert.Equal("[\"c\",\"b\",\"a\"]", Enumerate(set));
+        }
     }
 
     [Fact]

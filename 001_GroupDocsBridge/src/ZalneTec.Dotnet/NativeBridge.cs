@@ -515,6 +515,9 @@ public static partial class NativeBridge
             // Direct type match
             if (pType.IsAssignableFrom(val.GetType())) { converted[i] = val; continue; }
 
+            // Host callback adapter → proxy implementing the expected interface
+            if (val is PythonCallbackAdapter adapter && pType.IsInterface) { converted[i] = adapter.CreateProxy(pType); continue; }
+
             // System.Drawing.Color → other color type via FromArgb(A,R,G,B)
             if (val is System.Drawing.Color pyColor)
             {
