@@ -33,6 +33,10 @@ public unsafe class EditorBridgeTests
         int resource = Resource("logo", "logo.png");
         Assert.Equal("\"images/logo.png\"", Call(HtmlSavingCallback(Callback(_ => "\"images/logo.png\"")), "SaveOneResource", $"[{Ref(resource)}]"));
         Assert.Equal("\"\"", Call(HtmlSavingCallback(Callback(_ => null)), "SaveOneResource", $"[{Ref(resource)}]"));
+        Assert.Equal("\"\"", Call(HtmlSavingCallback(Callback(_ => "null")), "SaveOneResource", $"[{Ref(resource)}]"));
+        Assert.Equal("\"\"", Call(HtmlSavingCallback(Callback(_ => "{\"name\":\"logo\"}")), "SaveOneResource", $"[{Ref(resource)}]"));
+        Assert.Equal(JsonSerializer.Serialize(@"C:\out\logo.png"),
+            Call(HtmlSavingCallback(Callback(_ => JsonSerializer.Serialize(@"C:\out\logo.png"))), "SaveOneResource", $"[{Ref(resource)}]"));
     }
 
     [Fact]

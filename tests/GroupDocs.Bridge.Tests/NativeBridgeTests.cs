@@ -166,6 +166,11 @@ public class NativeBridgeTests
         int builder = New("System.Text.StringBuilder");
         var noSuchSignature = Assert.Throws<BridgeError>(() => Call(builder, "Remove", "{\"$method\":[\"System.Guid\",\"System.Guid\"],\"$args\":[0,0]}"));
         Assert.Equal("System.MissingMethodException", noSuchSignature.Type);
+
+        // CopyTo(Stream), not CopyTo(Stream, int) with its required buffer size left 0.
+        int source = New("System.IO.MemoryStream", "[[1,2,3]]"), target = New("System.IO.MemoryStream");
+        Call(source, "CopyTo", $"[{Ref(target)}]");
+        Assert.Equal("3", Get(target, "Length"));
     }
 
     [Fact]
@@ -181,6 +186,19 @@ public class NativeBridgeTests
 
         int timer = New("System.Threading.PeriodicTimer", "[\"00:00:03\"]");                               // TimeSpan from a string
         Assert.Equal("\"00:00:03\"", Call(Handle(Get(timer, "Period")), "ToString"));
+
+        // A path to a Stream: the file is written and closed when the call returns, and closed when an argument after it
+        // or the constructor refuses the try.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var copy = Path.Combine(dir, "copy.bin");
+        Call(New("System.IO.MemoryStream", "[[1,2,3]]"), "WriteTo", $"[{JsonSerializer.Serialize(copy)}]");
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(copy));
+        Assert.Throws<BridgeError>(() => Call(New("System.IO.MemoryStream"), "CopyTo", $"[{JsonSerializer.Serialize(copy)},\"abc\"]"));
+        File.Open(copy, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        var notZip = Path.Combine(dir, "not.zip");
+        File.WriteAllText(notZip, "not a zip");
+        Assert.Throws<BridgeError>(() => New("System.IO.Compression.ZipArchive, System.IO.Compression", $"[{JsonSerializer.Serialize(notZip)}]"));
+        File.Open(notZip, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     [Fact]

@@ -99,9 +99,10 @@ namespace GroupDocs.Editor.Bridge
             string? result = NativeBridge.InvokePythonCallback(_callbackId, context);
             if (result == null) return "";
             using var doc = System.Text.Json.JsonDocument.Parse(result);
-            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object && doc.RootElement.TryGetProperty("path", out var p))
-                return p.GetString() ?? "";
-            return result.Trim('"');
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
+                return doc.RootElement.TryGetProperty("path", out var p) ? p.GetString() ?? "" : "";
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.String) return doc.RootElement.GetString()!;
+            return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Null ? "" : result.Trim('"');
         }
 
         private static string Esc(string? s) => s?.Replace("\\", "\\\\").Replace("\"", "\\\"") ?? "";

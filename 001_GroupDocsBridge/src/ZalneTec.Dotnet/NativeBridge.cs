@@ -172,7 +172,7 @@ public static partial class NativeBridge
             var convertedArgs = ConvertArgs(args, ctorParams);
             try { return ctorInfo.Invoke(convertedArgs); }
             catch (TargetInvocationException tie) when (tie.InnerException != null)
-            { throw tie.InnerException; }
+            { ClosePathStreams(convertedArgs); throw tie.InnerException; }
         }
 
         // Default: try Activator.CreateInstance first — handles common cases
@@ -210,12 +210,13 @@ public static partial class NativeBridge
             foreach (var ctorInfo in allMatching)
             {
                 var ctorParams = ctorInfo.GetParameters();
+                object?[]? convertedArgs = null;
                 try
                 {
-                    var convertedArgs = ConvertArgs(args, ctorParams);
+                    convertedArgs = ConvertArgs(args, ctorParams);
                     return ctorInfo.Invoke(convertedArgs);
                 }
-                catch (Exception) { continue; }
+                catch (Exception) { ClosePathStreams(convertedArgs); continue; }
             }
 
             // 2) Try argument reordering — for setter+delegate ambiguity,
@@ -411,6 +412,7 @@ public static partial class NativeBridge
         var errors = new List<string>();
         foreach (var m in sorted)
         {
+            if (m.GetParameters().Skip(args.Length).Any(p => !p.IsOptional && p.ParameterType.Name != "CancellationToken")) continue;
             try
             {
                 var method = m;
@@ -489,6 +491,8 @@ public static partial class NativeBridge
         if (args.Length == 0 && parameters.Length == 0) return args;
 
         var converted = new object?[parameters.Length];
+        try
+        {
         for (int i = 0; i < args.Length; i++)
         {
             if (i >= parameters.Length) break;
@@ -564,7 +568,7 @@ public static partial class NativeBridge
                         mode = System.IO.File.Exists(path) ? System.IO.FileMode.Open : System.IO.FileMode.Create;
                         access = mode == System.IO.FileMode.Open ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite;
                     }
-                    converted[i] = new System.IO.FileStream(path, mode, access);
+                    converted[i] = new PathFileStream(path, mode, access, converted);
                 }
                 else throw new InvalidCastException($"Cannot convert {val.GetType().Name} to {pType.Name}");
                 continue;
@@ -658,6 +662,8 @@ public static partial class NativeBridge
                 throw new InvalidCastException($"Refusing lossy {val.GetType().Name}→string at slot {i}");
             else converted[i] = Convert.ChangeType(val, pType);
         }
+        }
+        catch (Exception) { ClosePathStreams(converted); throw; }
 
         // Fill remaining parameters with defaults
         for (int i = args.Length; i < parameters.Length; i++)
@@ -672,6 +678,19 @@ public static partial class NativeBridge
         }
 
         return converted;
+    }
+
+    /// <summary>A FileStream that ConvertArgs opened from a path string for one argument list.</summary>
+    sealed class PathFileStream(string path, FileMode mode, FileAccess access, object?[] openedFor) : FileStream(path, mode, access)
+    {
+        public readonly object?[] OpenedFor = openedFor;
+    }
+
+    /// <summary>Closes the streams opened for these arguments once their call or try is over; a constructed object keeps its own.</summary>
+    static void ClosePathStreams(object?[]? convertedArgs)
+    {
+        foreach (var stream in convertedArgs?.OfType<PathFileStream>().Where(s => s.OpenedFor == convertedArgs) ?? [])
+            stream.Dispose();
     }
 
     public static string? GetWrapperPlatform() => _wrapperPlatform;
@@ -799,7 +818,8 @@ public static partial class NativeBridge
             if (methods.Count == 0) throw new MissingMethodException(type.FullName, methodName);
 
             var resolved = ResolveMethod(methods.ToArray(), argsJson, methodName, type.FullName ?? "");
-            WriteUtf8(JsonProtocol.Serialize(resolved.method.Invoke(obj, resolved.convertedArgs)), resultJsonUtf8, resultJsonLen);
+            try { WriteUtf8(JsonProtocol.Serialize(resolved.method.Invoke(obj, resolved.convertedArgs)), resultJsonUtf8, resultJsonLen); }
+            finally { ClosePathStreams(resolved.convertedArgs); }
         });
 
     [UnmanagedCallersOnly]
@@ -822,7 +842,8 @@ public static partial class NativeBridge
             if (methods.Length == 0) throw new MissingMethodException(typeName, methodName);
 
             var (method, convertedArgs) = ResolveMethod(methods, argsJson, methodName, typeName);
-            WriteUtf8(JsonProtocol.Serialize(method.Invoke(null, convertedArgs)), resultJsonUtf8, resultJsonLen);
+            try { WriteUtf8(JsonProtocol.Serialize(method.Invoke(null, convertedArgs)), resultJsonUtf8, resultJsonLen); }
+            finally { ClosePathStreams(convertedArgs); }
         });
 
     [UnmanagedCallersOnly]
