@@ -1,7 +1,7 @@
 """Does the native host's part: loads GroupDocs.Bridge.dll through hostfxr and runs some of its jobs.
 
 Usage: python3 examples/bridge_host.py [build output folder]
-(default: 001_GroupDocsBridge/src/GroupDocs.Bridge/bin/Debug/net10.0, after `dotnet build`)
+(default: src/GroupDocs.Bridge/bin/Debug/net10.0, after `dotnet build`)
 """
 import ctypes
 import glob
@@ -13,7 +13,7 @@ import tempfile
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 OUT = sys.argv[1] if len(sys.argv) > 1 else os.path.join(
-    ROOT, "001_GroupDocsBridge", "src", "GroupDocs.Bridge", "bin", "Debug", "net10.0")
+    ROOT, "src", "GroupDocs.Bridge", "bin", "Debug", "net10.0")
 ASSEMBLY = os.path.join(OUT, "GroupDocs.Bridge.dll")
 UNMANAGEDCALLERSONLY_METHOD = ctypes.c_char_p(-1 & (2 ** (8 * ctypes.sizeof(ctypes.c_void_p)) - 1))
 HDT_LOAD_ASSEMBLY_AND_GET_FUNCTION_POINTER = 5
