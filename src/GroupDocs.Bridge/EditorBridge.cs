@@ -14,17 +14,14 @@ namespace GroupDocs.Editor.Bridge
         // A per-thread "last result handle" set by calls that return an int handle.
         [ThreadStatic] private static int _lastHandle;
 
+        // HtmlSavingCallback --------------------------------------
         [UnmanagedCallersOnly]
-        
-        //############################HtmlSavingCallback#############################
-
         public static int Bridge_CreateHtmlSavingCallback(int callbackId)
         {
             int status = NativeBridge.TryCatch(() =>
             {
-                int handle = HandleTable.Allocate(
+                _lastHandle = HandleTable.Allocate(
                     new PythonHtmlSavingCallback(callbackId));
-                _lastHandle = handle;
             });
             if (status != 0) return -1;
             return _lastHandle;

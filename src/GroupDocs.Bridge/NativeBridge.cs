@@ -601,14 +601,13 @@ public static partial class NativeBridge
                 var generics = pType.GetGenericArguments();
                 if (generics.Length > 0 && generics[generics.Length - 1].IsAssignableFrom(val.GetType()))
                 {
-                    var valRef = val;
                     if (generics.Length == 1)
                     {
                         var method = typeof(NativeBridge).GetMethod(
                             nameof(_FuncWrapper),
                             BindingFlags.NonPublic | BindingFlags.Static)!
                             .MakeGenericMethod(generics[0]);
-                        converted[i] = Delegate.CreateDelegate(pType, method.Invoke(null, new object?[] { valRef })!, "Invoke");
+                        converted[i] = Delegate.CreateDelegate(pType, method.Invoke(null, new object?[] { val })!, "Invoke");
                     }
                     else if (generics.Length == 2)
                     {
@@ -616,7 +615,7 @@ public static partial class NativeBridge
                             nameof(_Func2Wrapper),
                             BindingFlags.NonPublic | BindingFlags.Static)!
                             .MakeGenericMethod(generics[0], generics[1]);
-                        converted[i] = method.Invoke(null, new object[] { valRef, pType });
+                        converted[i] = method.Invoke(null, new object[] { val, pType });
                     }
                     else throw new InvalidCastException($"Cannot wrap {val.GetType().Name} as {pType.Name}");
                     continue;
