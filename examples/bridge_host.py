@@ -1,4 +1,4 @@
-"""Does the native host's part: loads GroupDocs.Bridge.dll through hostfxr and runs some of its jobs.
+"""Does the native host's part: loads GroupDocs.Bridge.dll through hostfxr and calls some of its exports.
 
 Usage: python3 examples/bridge_host.py [build output folder]
 (default: src/GroupDocs.Bridge/bin/Debug/net10.0, after `dotnet build`)
